@@ -1,0 +1,48 @@
+using System;
+using System.Configuration;
+
+namespace Resto.Front.Api.EvvaTor.Api
+{
+    /// <summary>
+    /// This loads the device connection settings from the plugin's application settings and builds
+    /// the HTTPS API URL.
+    /// </summary>
+    internal static class APIConfigurationLoader
+    {
+        private const string DefaultIpAddress = "127.0.0.1";
+        private const string DefaultPortNumber = "50301";
+        private const string DefaultUserName = "solvano";
+        private const string DefaultPassword = "admin";
+
+        public static void LoadConfiguration()
+        {
+            try
+            {
+                Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                var connectionymaticSection = (System.Configuration.ClientSettingsSection)
+                    configuration.GetSectionGroup("applicationSettings").Sections["Resto.Front.Api.EvvaTor.Settings"];
+
+                PluginContext.Log.Info($"Loading configuration");
+                // The ?? default only applies when InnerXml is null; a missing setting throws on
+                // Get(...).Value before that point, and an empty value is kept as empty.
+                APIGlobals.Ip = connectionymaticSection.Settings.Get("IpAddress").Value.ValueXml.InnerXml ?? DefaultIpAddress;
+                PluginContext.Log.Info($"Ip: {APIGlobals.Ip}");
+                APIGlobals.PortNumber = connectionymaticSection.Settings.Get("PortNumber").Value.ValueXml.InnerXml ?? DefaultPortNumber;
+                PluginContext.Log.Info($"PortNumber: {APIGlobals.PortNumber}");
+                APIGlobals.UserName = connectionymaticSection.Settings.Get("UserName").Value.ValueXml.InnerXml ?? DefaultUserName;
+                PluginContext.Log.Info($"UserName: {APIGlobals.UserName}");
+                APIGlobals.Password = connectionymaticSection.Settings.Get("Password").Value.ValueXml.InnerXml ?? DefaultPassword;
+                PluginContext.Log.Info($"Password: ***");
+                APIGlobals.APIUrl = "https://" + $"{APIGlobals.Ip}" + ":" + $"{APIGlobals.PortNumber}" + "/api";
+                PluginContext.Log.Info($"API URL: {APIGlobals.APIUrl}");
+                PluginContext.Log.Info($"App configuration loaded");
+            }
+            catch (Exception ex)
+            {
+                PluginContext.Log.Error($"Error loading configuration: {ex.Message}");
+                // The exception is rethrown so the plugin does not run with partial settings.
+                throw;
+            }
+        }
+    }
+}
