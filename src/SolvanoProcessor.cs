@@ -487,10 +487,11 @@ namespace Resto.Front.Api.EvvaTor
                     PluginContext.Log.InfoFormat("If there was an exception during PayIn,ExceptionVariable is not null: {0},", ExceptionVariable);
                     throw ExceptionVariable;
                 }
-                // Unlike ProcessPayment, a cancel here sets no exception. The loop keeps polling
-                // until IsSuccess or another flag changes.
+                // As in ProcessPayment, a cancel stores the exception after showing its popup, and
+                // the next iteration throws it.
                 if (IsCancelled)
                 {
+                    ExceptionVariable = new PaymentActionCancelledException();
                     if (SV.NotDispensed != 0)
                     {
                         PluginContext.Log.InfoFormat("If there was non-dispensed money, SessionVariables NotDispensed: {0},", SV.NotDispensed);

@@ -29,10 +29,12 @@ namespace Resto.Front.Api.EvvaTor.Api
             var contentType = new StringContent(content, Encoding.UTF8, "application/json");
             
             // Login is the only call sent without a bearer token; checking the token here would
-            // call Connect, which sends Login again and recurses.
+            // call Connect, which sends Login again and recurses. RenewToken skips the check too,
+            // since CheckToken is what sends it.
             if (command_url != "/user/Login")
             {
-                CheckToken();
+                if (command_url != "/device/RenewToken")
+                    CheckToken();
                 APIGlobals.httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", APIGlobals.BearerToken);
             }
          
@@ -113,6 +115,8 @@ namespace Resto.Front.Api.EvvaTor.Api
                 PluginContext.Log.ErrorFormat(e.ToString());
                 SolvanoProcessor.IsSuccess = false;
                 SolvanoProcessor.IsSolvanoConnected = false;
+                // A failed request answers null, not the previous call's body.
+                _responseBody = null;
             }
           
             return _responseBody;
@@ -180,8 +184,8 @@ namespace Resto.Front.Api.EvvaTor.Api
 
         public static JObject RenewToken()
         {
-            // RenewToken goes through SendCommand, which calls CheckToken first; the renewed token
-            // is not stored here.
+            // RenewToken goes through SendCommand, which does not check the token for it; the
+            // renewed token is not stored here.
             SendCommand("/device/RenewToken", new JObject().ToString());
             return _responseBody;
         }
