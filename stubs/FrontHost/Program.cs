@@ -7,7 +7,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Device.Tasks;
-using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Devices;
 using Resto.Front.Api.EvvaTor;
@@ -26,7 +25,7 @@ namespace FrontHost
         public readonly ConsoleViewManager View = new ConsoleViewManager();
         public readonly CashRegister Register = new CashRegister();
         public readonly SolvanoPlugin Plugin;
-        private readonly List<IPaymentItem> screen = new List<IPaymentItem>();
+        private readonly List<Payment> screen = new List<Payment>();
 
         public Host()
         {
@@ -89,7 +88,7 @@ namespace FrontHost
                     case "close":
                         var number = Operations.PastOrders.Count + 1;
                         Processor.BeforeDoCheckAction(new ChequeTask { OrderId = Guid.NewGuid(), OrderNumber = number }, Register, new CashRegisterChequeExtensions(), View);
-                        Operations.PastOrders.Add(new PastOrder(number, screen.Cast<Payment>()));
+                        Operations.PastOrders.Add(new PastOrder(number, screen));
                         screen.Clear();
                         Console.WriteLine($"Cheque closed: order {number}");
                         break;
