@@ -21,11 +21,11 @@ namespace Resto.Front.Api.EvvaTor
 				SolvanoFactory.CreateInstance();
 				subscriptions.Push(PluginContext.Operations.RegisterChequeTaskProcessor(new SolvanoProcessor()));
 				subscriptions.Push(PluginContext.Notifications.CurrentCultureChanged.Subscribe(xc => { ReinitializeCultureSubscribe(xc.Item1, xc.Item2); }));
-				PluginContext.Notifications.CurrentUserChanged.Where(user => user != null).DistinctUntilChanged().Subscribe(user =>
+				subscriptions.Push(PluginContext.Notifications.CurrentUserChanged.Where(user => user != null).DistinctUntilChanged().Subscribe(user =>
 				{
 					MenuButtonsHelper.AddButtonsToPluginMenu(user);
-				});
-				PluginContext.Notifications.PaymentScreenUpdated.Subscribe(SolvanoProcessor.PaymentScreenUpdated);
+				}));
+				subscriptions.Push(PluginContext.Notifications.PaymentScreenUpdated.Subscribe(SolvanoProcessor.PaymentScreenUpdated));
 				InitializeUiDispatcher();
 			}
 			catch (Exception exception)
@@ -40,7 +40,9 @@ namespace Resto.Front.Api.EvvaTor
 			{
 				subscriptions.Pop().Dispose();
 			}
-			ShutdownUiDispatcher();
+			// Only a dispatcher that this plug-in started is shut down.
+			if (ownsUiDispatcher)
+				ShutdownUiDispatcher();
 		}
 		
 		/// <summary>
@@ -146,6 +148,7 @@ namespace Resto.Front.Api.EvvaTor
 				thread.SetApartmentState(ApartmentState.STA);
 				thread.Start();
 				uiThreadStartedSignal.WaitOne();
+				ownsUiDispatcher = true;
 			}
 		}
 
@@ -155,6 +158,7 @@ namespace Resto.Front.Api.EvvaTor
 		}
 
 		private readonly Stack<IDisposable> subscriptions;
+		private static bool ownsUiDispatcher;
 		internal static bool IsActive { get; set; } = true;
 	}
 }

@@ -121,19 +121,21 @@ namespace Resto.Front.Api.EvvaTor
             catch (PaymentActionFailedException e)
             {
                 PluginContext.Log.Error(e.ToString());
+                StateModel.OldPayments.Clear();
                 throw e;
             }
             catch (PaymentActionCancelledException e)
             {
                 PluginContext.Log.Info(e.ToString());
-                // Clearing the processed list on cancel means the same cash payments are sent to
-                // the machine again on the next attempt, and are not skipped as already paid.
+                // Clearing the processed list on cancel or failure means the same cash payments are
+                // sent to the machine again on the next attempt, and are not skipped as already paid.
                 StateModel.OldPayments.Clear();
                 throw e;
             }
             catch (Exception e)
             {
                 PluginContext.Log.Error(e.ToString());
+                StateModel.OldPayments.Clear();
                 throw e;
             }
         }
@@ -169,7 +171,7 @@ namespace Resto.Front.Api.EvvaTor
                     .Where(p => p.Type.Kind == PaymentTypeKind.Cash);
                 sumToProcess = newAddedPayments.Sum(i => i.Sum);
                 // The new payments are recorded as processed before the machine is asked to take
-                // them. A cancel undoes this by clearing the list.
+                // them. A cancel or a failure undoes this by clearing the list.
                 StateModel.OldPayments.AddRange(newAddedPayments);
             }
             PluginContext.Log.InfoFormat("Sum to process: {0}", sumToProcess);
@@ -251,9 +253,8 @@ namespace Resto.Front.Api.EvvaTor
             }
 
             PluginContext.Log.InfoFormat("Unable to PayOut: not enough cache.");
-            // An existing session keeps its values, and only a missing one is built from this
-            // payout.
-            SV = SV ?? new SessionVariables
+            // The cancel slip shows this payout, not the figures of an earlier session.
+            SV = new SessionVariables
             {
                 Subtotale = sumToPayOut,
                 Acconto = _prepaidAmount,
@@ -283,10 +284,10 @@ namespace Resto.Front.Api.EvvaTor
             }
 
             PluginContext.Log.Info("Start PayOut operation");
-            PluginContext.Log.InfoFormat("Sum to PayOut - {0}", availableSum);
-            // availableSum is the amount withdrawn. It differs from sumToPayOut only when the user
-            // accepted a reduced payout.
-            ProcessPayOut(availableSum, viewManager, ref sumToPayOut);
+            PluginContext.Log.InfoFormat("Sum to PayOut - {0}", sumToPayOut);
+            // sumToPayOut is the amount withdrawn: the requested sum, or the reduced one the user
+            // accepted. availableSum is the cash in the drawer.
+            ProcessPayOut(sumToPayOut, viewManager, ref sumToPayOut);
             PluginContext.Log.Info("End PayOut operation");
         }
         #region O/Z
@@ -374,13 +375,13 @@ namespace Resto.Front.Api.EvvaTor
             do
             {
                 Thread.Sleep(1000);
-                // A lost connection stops the session and returns without throwing, so the cheque
-                // continues.
+                // A lost connection stops the session and cancels the cheque, since the cash was
+                // not collected.
                 if (!IsSolvanoConnected)
                 {
                     StaHelper.Stop();
                     viewManager.ShowOkPopup(Resource.ResourceManager.GetString("ErrorText", CultureInfo.CurrentCulture), Resource.ResourceManager.GetString("IsOfflineText", CultureInfo.CurrentCulture) + Environment.NewLine + Resource.ResourceManager.GetString("CheckConnectionSettingsText", CultureInfo.CurrentCulture));
-                    return;
+                    throw new PaymentActionCancelledException();
                 }
 
                 if (IsError)
@@ -428,6 +429,8 @@ namespace Resto.Front.Api.EvvaTor
             {
                 res = APICalls.StartWithdrawal(TransformSum(sumToProcess));
             }
+            if (!IsSolvanoConnected)
+                throw new PaymentActionFailedException(Resource.ResourceManager.GetString("CheckConnectionSettingsText", CultureInfo.CurrentCulture));
             if (((int)res["code"]) != 0)
             {
                 throw new PaymentActionFailedException((string)res["message"]);
@@ -465,8 +468,7 @@ namespace Resto.Front.Api.EvvaTor
             do
             {
                 Thread.Sleep(1000);
-                // As in ProcessPayment, a disconnect ends the pay-in silently, without failing the
-                // operation.
+                // As in ProcessPayment, a disconnect cancels the pay-in.
                 if (!IsSolvanoConnected)
                 {
                     PluginContext.Log.InfoFormat("ProcessPayIn, IsSolvanoConnected: {0}", IsSolvanoConnected);
@@ -474,7 +476,7 @@ namespace Resto.Front.Api.EvvaTor
                     StaHelper.StopDeposit();
                     viewManager.ShowOkPopup(Resource.ResourceManager.GetString("ErrorText", CultureInfo.CurrentCulture), Resource.ResourceManager.GetString("IsOfflineText", CultureInfo.CurrentCulture) + Environment.NewLine + Resource.ResourceManager.GetString("CheckConnectionSettingsText", CultureInfo.CurrentCulture));
                     PluginContext.Log.Info("End ProcessPayIn");
-                    return;
+                    throw new PaymentActionCancelledException();
                 }
 
                 if (IsError)

@@ -136,12 +136,14 @@ namespace Resto.Front.Api.EvvaTor.Tests
         [Fact]
         public void OldTokenIsRenewedOnceBeforeTheNextCall()
         {
+            Device.Answers["/device/RenewToken"] = body => FakeDevice.Ok(new { token = "token-2" });
             Connect();
             APIGlobals.TokenDate = DateTime.Now - APIGlobals.TokenTimeOut - TimeSpan.FromMinutes(1);
             Host.Execute("user anna admin");
             Press("Controlla la connessione");
-            Assert.Equal(new[] { "/device/RenewToken", "/device/GetDeviceInfo" }, Device.Paths);
-            Assert.All(Device.Requests, r => Assert.Equal("token-1", r.Token));
+            Press("Controlla la connessione");
+            Assert.Equal(new[] { "/device/RenewToken", "/device/GetDeviceInfo", "/device/GetDeviceInfo" }, Device.Paths);
+            Assert.Equal(new[] { "token-1", "token-2", "token-2" }, Device.Requests.Select(r => r.Token));
         }
     }
 }

@@ -31,10 +31,11 @@ namespace Resto.Front.Api.EvvaTor.Tests
             Processor.BeforeDoCheckAction(new ChequeTask { OrderId = Guid.NewGuid(), OrderNumber = 99, IsRefund = refunded != null }, Host.Register,
                 new CashRegisterChequeExtensions { PastOrderId = refunded?.Id, PastOrderNumber = refunded?.Number }, Host.View);
 
+        /// <summary>The drawer holds 500.00; only the sum asked for is withdrawn.</summary>
         private static decimal PayOut(decimal sum)
         {
             var paid = sum;
-            Processor.BeforePayOut(Host.Register, sum, ref paid, false, null, Host.View);
+            Processor.BeforePayOut(Host.Register, 500, ref paid, false, null, Host.View);
             return paid;
         }
 
@@ -78,6 +79,18 @@ namespace Resto.Front.Api.EvvaTor.Tests
         }
 
         [Fact]
+        public void FailedCashChequeSendsItsCashAgainOnTheNextTry()
+        {
+            Connect();
+            ShowScreen(new Payment(PaymentType.Cash, 10));
+            // The payment window cannot open here, so the cheque fails once the session is set up.
+            Assert.ThrowsAny<Exception>(() => CloseCheque());
+            SolvanoProcessor.SV = null;
+            Assert.ThrowsAny<Exception>(() => CloseCheque());
+            Assert.Equal(10m, SolvanoProcessor.SV.Subtotale);
+        }
+
+        [Fact]
         public void RefundWithdrawsThePastOrdersCashInCents()
         {
             Connect();
@@ -117,6 +130,7 @@ namespace Resto.Front.Api.EvvaTor.Tests
             Console.SetIn(new StringReader("n"));
             Assert.Equal(NotEnoughCash, Assert.Throws<PaymentActionFailedException>(() => PayOut(12.5m)).Message);
             Assert.Equal("SOLVANO: Cancelled", Host.Operations.Printed.Last().Element("center").Value);
+            Assert.Equal("1.50", Figure(Host.Operations.Printed.Last(), "Non erogato:"));
 
             Levels();
             Host.View.Shown.Clear();

@@ -185,8 +185,13 @@ namespace Resto.Front.Api.EvvaTor.Api
         public static JObject RenewToken()
         {
             // RenewToken goes through SendCommand, which does not check the token for it; the
-            // renewed token is not stored here.
-            SendCommand("/device/RenewToken", new JObject().ToString());
+            // renewed token and its time are stored, so the next call does not renew again.
+            var renewed = SendCommand("/device/RenewToken", new JObject().ToString());
+            if (renewed != null && (int)renewed["code"] == 0)
+            {
+                APIGlobals.BearerToken = (string)renewed["data"]["token"];
+                APIGlobals.TokenDate = DateTime.Now;
+            }
             return _responseBody;
         }
 
