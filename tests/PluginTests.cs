@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using FrontHost;
 using Newtonsoft.Json.Linq;
@@ -144,6 +145,24 @@ namespace Resto.Front.Api.EvvaTor.Tests
             Press("Controlla la connessione");
             Assert.Equal(new[] { "/device/RenewToken", "/device/GetDeviceInfo", "/device/GetDeviceInfo" }, Device.Paths);
             Assert.Equal(new[] { "token-1", "token-2", "token-2" }, Device.Requests.Select(r => r.Token));
+        }
+
+        [Fact]
+        public void SettingsAreReadAsText()
+        {
+            var config = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+            var saved = File.ReadAllText(config);
+            try
+            {
+                File.WriteAllText(config, saved.Replace("YOUR_PASSWORD", "a&amp;b&lt;c"));
+                APIConfigurationLoader.LoadConfiguration();
+                Assert.Equal("a&b<c", APIGlobals.Password);
+            }
+            finally
+            {
+                File.WriteAllText(config, saved);
+                APIConfigurationLoader.LoadConfiguration();
+            }
         }
     }
 }

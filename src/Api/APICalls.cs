@@ -125,6 +125,8 @@ namespace Resto.Front.Api.EvvaTor.Api
         public static void StartPayment(int amount)
         {
             var content = new JObject { ["amount"] = amount };
+            // A new transaction is not finished until a poll says so.
+            IsTransactionFinished = false;
             SendCommand("/transaction/StartPayment", content.ToString());
         }
 
@@ -162,6 +164,7 @@ namespace Resto.Front.Api.EvvaTor.Api
             // depositSum is stored as text so that SendCommand can compare it with the "inserted"
             // string the device reports.
             depositSum = amount.ToString();
+            IsTransactionFinished = false;
             SendCommand("/transaction/StartDeposit", new JObject().ToString());
             return _responseBody;
         }

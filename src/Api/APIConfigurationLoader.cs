@@ -23,15 +23,15 @@ namespace Resto.Front.Api.EvvaTor.Api
                     configuration.GetSectionGroup("applicationSettings").Sections["Resto.Front.Api.EvvaTor.Settings"];
 
                 PluginContext.Log.Info($"Loading configuration");
-                // The ?? default only applies when InnerXml is null; a missing setting throws on
+                // The ?? default only applies when InnerText is null; a missing setting throws on
                 // Get(...).Value before that point, and an empty value is kept as empty.
-                APIGlobals.Ip = connectionymaticSection.Settings.Get("IpAddress").Value.ValueXml.InnerXml ?? DefaultIpAddress;
+                APIGlobals.Ip = connectionymaticSection.Settings.Get("IpAddress").Value.ValueXml.InnerText ?? DefaultIpAddress;
                 PluginContext.Log.Info($"Ip: {APIGlobals.Ip}");
-                APIGlobals.PortNumber = connectionymaticSection.Settings.Get("PortNumber").Value.ValueXml.InnerXml ?? DefaultPortNumber;
+                APIGlobals.PortNumber = connectionymaticSection.Settings.Get("PortNumber").Value.ValueXml.InnerText ?? DefaultPortNumber;
                 PluginContext.Log.Info($"PortNumber: {APIGlobals.PortNumber}");
-                APIGlobals.UserName = connectionymaticSection.Settings.Get("UserName").Value.ValueXml.InnerXml ?? DefaultUserName;
+                APIGlobals.UserName = connectionymaticSection.Settings.Get("UserName").Value.ValueXml.InnerText ?? DefaultUserName;
                 PluginContext.Log.Info($"UserName: {APIGlobals.UserName}");
-                APIGlobals.Password = connectionymaticSection.Settings.Get("Password").Value.ValueXml.InnerXml ?? DefaultPassword;
+                APIGlobals.Password = connectionymaticSection.Settings.Get("Password").Value.ValueXml.InnerText ?? DefaultPassword;
                 PluginContext.Log.Info($"Password: ***");
                 APIGlobals.APIUrl = "https://" + $"{APIGlobals.Ip}" + ":" + $"{APIGlobals.PortNumber}" + "/api";
                 PluginContext.Log.Info($"API URL: {APIGlobals.APIUrl}");

@@ -1,6 +1,7 @@
 using Resto.Front.Api.EvvaTor.Windows;
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Threading;
 
 namespace Resto.Front.Api.EvvaTor.Helpers
@@ -12,8 +13,8 @@ namespace Resto.Front.Api.EvvaTor.Helpers
     public abstract class StaHelper
     {
         /// <summary>
-        /// These fields are shared by all dialogs, so starting a new dialog replaces the thread and
-        /// token that Stop or StopDeposit will later target.
+        /// These fields are shared by the payment and deposit dialogs, so starting one replaces the
+        /// thread and token that Stop or StopDeposit will later target.
         /// </summary>
         static SolvanoPaymentWindow _window;
         static SolvanoDepositWindow _depositWindow;
@@ -26,12 +27,13 @@ namespace Resto.Front.Api.EvvaTor.Helpers
             _cancellationTokenSource = new CancellationTokenSource();
 
             // ShowDialog runs its own message loop until the window closes; Dispatcher.Run then
-            // keeps the thread's dispatcher running afterwards.
+            // runs what is still queued, until the shutdown asked for before it ends the thread.
             _thread = new Thread(() =>
             {
                 _window = new SolvanoPaymentWindow();
                 _window.Closed += (sender, args) => _cancellationTokenSource.Cancel();
                 _window.ShowDialog();
+                Dispatcher.CurrentDispatcher.BeginInvokeShutdown(DispatcherPriority.Background);
                 Dispatcher.Run();
             });
 
@@ -40,15 +42,14 @@ namespace Resto.Front.Api.EvvaTor.Helpers
         }
 
         /// <summary>
-        /// Close is called from a thread other than the window's own thread, which WPF rejects with
-        /// an exception; that exception is logged and rethrown.
+        /// The window is closed on its own thread; an exception is logged and rethrown.
         /// </summary>
         public static void Stop()
         {
             PluginContext.Log.Info("StaHelper function Stop: Started ");
             try
             {
-                _window?.Close();
+                _window?.CloseMe();
 
                 _cancellationTokenSource?.Cancel();
                 // Join blocks until the STA thread ends, so Stop cannot return while that thread
@@ -65,18 +66,21 @@ namespace Resto.Front.Api.EvvaTor.Helpers
 
         public static void ShowSettings()
         {
-            _cancellationTokenSource = new CancellationTokenSource();
+            // The settings dialog keeps its thread and token to itself, so that Stop and StopDeposit
+            // still reach the payment or deposit dialog it was opened from.
+            var cancellationTokenSource = new CancellationTokenSource();
 
-            _thread = new Thread(() =>
+            var thread = new Thread(() =>
             {
                 _settingsWindow = new SolvanoSettingsWindow();
-                _settingsWindow.Closed += (sender, args) => _cancellationTokenSource.Cancel();
+                _settingsWindow.Closed += (sender, args) => cancellationTokenSource.Cancel();
                 _settingsWindow.ShowDialog();
+                Dispatcher.CurrentDispatcher.BeginInvokeShutdown(DispatcherPriority.Background);
                 Dispatcher.Run();
             });
 
-            _thread.SetApartmentState(ApartmentState.STA);
-            _thread.Start();
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
         }
 
         public static void StartDeposit()
@@ -89,6 +93,7 @@ namespace Resto.Front.Api.EvvaTor.Helpers
                 _depositWindow = new SolvanoDepositWindow();
                 _depositWindow.Closed += (sender, args) => _cancellationTokenSource.Cancel();
                 _depositWindow.ShowDialog();
+                Dispatcher.CurrentDispatcher.BeginInvokeShutdown(DispatcherPriority.Background);
                 Dispatcher.Run();
             });
 
@@ -105,7 +110,7 @@ namespace Resto.Front.Api.EvvaTor.Helpers
             PluginContext.Log.Info("Start StopDeposit");
             try
             {
-                _depositWindow?.Close();
+                _depositWindow?.CloseMe();
 
                 _cancellationTokenSource?.Cancel();
                 _thread?.Join();
@@ -116,6 +121,22 @@ namespace Resto.Front.Api.EvvaTor.Helpers
                 throw;
             }
             PluginContext.Log.Info("End StopDeposit");
+        }
+
+        /// <summary>
+        /// A fault in a window's polling is logged and handed to the processor as a device error,
+        /// and the window closes.
+        /// </summary>
+        internal static void ReportFault(Task polling, Action closeWindow)
+        {
+            polling.ContinueWith(task =>
+            {
+                PluginContext.Log.Error(task.Exception.ToString());
+                if (!SolvanoProcessor.IsError)
+                    SolvanoProcessor.ErrorText = task.Exception.GetBaseException().Message;
+                SolvanoProcessor.IsError = true;
+                closeWindow();
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
     }
 }

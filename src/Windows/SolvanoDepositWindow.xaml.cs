@@ -56,8 +56,8 @@ namespace Resto.Front.Api.EvvaTor.Windows
             InitializeFields();
 
             // Not awaited, so Loaded returns at once. Polling carries on through the task's
-            // continuations.
-            ProcessTransaction();
+            // continuations; a fault in it is reported as a device error.
+            StaHelper.ReportFault(ProcessTransaction(), CloseMe);
         }
 
         private void CheckSolvanoConnectionStatus()
@@ -92,9 +92,13 @@ namespace Resto.Front.Api.EvvaTor.Windows
             do
             {
                 await Task.Run(APICalls.ActiveTransaction);
-                Thread.Sleep(1000);
+                await Task.Delay(1000);
                 SetSolvanoFieldValues();
-            } while (!APICalls.IsTransactionFinished);
+            } while (!APICalls.IsTransactionFinished && !SolvanoProcessor.IsCancelled);
+
+            // After Stop, which has sent StopPayIn and closed the window, the cancel stands.
+            if (SolvanoProcessor.IsCancelled)
+                return;
 
             // Reads the final figures before StopPayIn. This call may close the window through
             // CheckDepositStatus.
@@ -171,7 +175,7 @@ namespace Resto.Front.Api.EvvaTor.Windows
 
                 Close();
             }
-            else if ((_inserted - _requested) > _dispensed)
+            else if ((_inserted - _requested) > _dispensed && (_inserted - _requested) != _notDispensed)
             {
                 SolvanoProcessor.IsSuccess = true;
                 PluginContext.Log.Info("Il resto stato erogato parzialmente");
@@ -346,7 +350,7 @@ namespace Resto.Front.Api.EvvaTor.Windows
 
 
         #region Helpers
-        private void CloseMe()
+        internal void CloseMe()
         {
             // Close must run on the UI thread.
             Dispatcher.Invoke(Close);

@@ -59,7 +59,7 @@ namespace Resto.Front.Api.EvvaTor.Windows
             // the payment starts, so a previous sale's amounts don't show up.
             ResetSessionVariables();
             InitializeFields();
-            ProcessTransaction();
+            StaHelper.ReportFault(ProcessTransaction(), CloseMe);
         }
 
         private void CheckSolvanoConnectionStatus()
@@ -77,7 +77,7 @@ namespace Resto.Front.Api.EvvaTor.Windows
             }
         }
 
-        private async void ProcessTransaction()
+        private async Task ProcessTransaction()
         {
             await Task.Run(() =>
             {
@@ -95,14 +95,18 @@ namespace Resto.Front.Api.EvvaTor.Windows
                         return APICalls.ActiveTransaction();
                     });
 
-                    // This blocks the UI thread for one second on each pass, so the window doesn't
-                    // repaint or respond between polls.
-                    System.Threading.Thread.Sleep(1000);
+                    // The one-second wait between polls leaves the UI thread free.
+                    await Task.Delay(1000);
 
                     // SetSolvanoFieldValues goes through Dispatcher.Invoke, so it can also be
                     // called from a background thread.
                     SetSolvanoFieldValues();
-                } while (!APICalls.IsTransactionFinished);
+                } while (!APICalls.IsTransactionFinished && !SolvanoProcessor.IsCancelled);
+
+                // After Annulla, which has sent CancelPayment and closed the window, the cancel
+                // stands.
+                if (SolvanoProcessor.IsCancelled)
+                    return;
 
                 LoadLastTransactionInfo();
 
@@ -198,7 +202,7 @@ namespace Resto.Front.Api.EvvaTor.Windows
             }
 
             //Checar si fue error o pago parcial
-            if (_inserted - _requested > _dispensed)
+            if (_inserted - _requested > _dispensed && _inserted - _requested != _notDispensed)
             {
                 SolvanoProcessor.IsSuccess = true;
                 PluginContext.Log.Info("Il resto stato erogato parzialmente");
@@ -354,7 +358,7 @@ namespace Resto.Front.Api.EvvaTor.Windows
             TbLog.ScrollToEnd();
         }
 
-        private void CloseMe()
+        internal void CloseMe()
         {
             // Close is marshalled to the UI thread so it can be called from any thread.
             Dispatcher.Invoke(Close);

@@ -50,10 +50,10 @@ namespace Resto.Front.Api.EvvaTor.Windows
             ConfigurationSection configurationSection =
                 sectionGroup.Sections["Resto.Front.Api.EvvaTor.Settings"];
             ClientSettingsSection settingsSection = configurationSection as ClientSettingsSection;
-            settingsSection.Settings.Get("IpAddress").Value.ValueXml.InnerXml = _ipAddress;
-            settingsSection.Settings.Get("PortNumber").Value.ValueXml.InnerXml = _portNumber;
-            settingsSection.Settings.Get("UserName").Value.ValueXml.InnerXml = _userName;
-            settingsSection.Settings.Get("Password").Value.ValueXml.InnerXml = _password;
+            settingsSection.Settings.Get("IpAddress").Value.ValueXml.InnerText = _ipAddress;
+            settingsSection.Settings.Get("PortNumber").Value.ValueXml.InnerText = _portNumber;
+            settingsSection.Settings.Get("UserName").Value.ValueXml.InnerText = _userName;
+            settingsSection.Settings.Get("Password").Value.ValueXml.InnerText = _password;
             // ForceSave makes sure the section is written even when the configuration system sees
             // no change.
             configurationSection.SectionInformation.ForceSave = true;
