@@ -26,7 +26,7 @@ namespace Resto.Front.Api.EvvaTor.Api
 
         public static JObject SendCommand(string command_url, string content)
         {
-            var contentType = new StringContent(content, Encoding.UTF8, "application/json");
+            var requestContent = new StringContent(content, Encoding.UTF8, "application/json");
             
             // Login is the only call sent without a bearer token; checking the token here would
             // call Connect, which sends Login again and recurses. RenewToken skips the check too,
@@ -42,7 +42,7 @@ namespace Resto.Front.Api.EvvaTor.Api
             {
                 // The login body holds the password, so it is masked as "***" in the log.
                 PluginContext.Log.InfoFormat("Sending command to {0}{1}Request: {2}", APIGlobals.APIUrl + command_url, Environment.NewLine, command_url == "/user/Login" ? "***" : content);
-                _response = APIGlobals.httpClient.PostAsync(APIGlobals.APIUrl + command_url, contentType).Result;
+                _response = APIGlobals.httpClient.PostAsync(APIGlobals.APIUrl + command_url, requestContent).Result;
                 _responseBody = GetResponse(_response);
 
                 // A parsed body with a non-zero "code" is a device-side failure; the message is
@@ -62,8 +62,8 @@ namespace Resto.Front.Api.EvvaTor.Api
 
                     // A new StringContent is built because the first one was already sent with the
                     // earlier request.
-                    contentType = new StringContent(content, Encoding.UTF8, "application/json");
-                    _response = APIGlobals.httpClient.PostAsync(APIGlobals.APIUrl + command_url, contentType).Result;
+                    requestContent = new StringContent(content, Encoding.UTF8, "application/json");
+                    _response = APIGlobals.httpClient.PostAsync(APIGlobals.APIUrl + command_url, requestContent).Result;
                     _responseBody = GetResponse(_response);
                     if (_responseBody != null)
                     {
@@ -111,7 +111,7 @@ namespace Resto.Front.Api.EvvaTor.Api
                 PluginContext.Operations.AddErrorMessage(
                     "Solvano - " + Resource.ResourceManager.GetString("ConnectionFaildText", CultureInfo.CurrentCulture),
                     "Solvano",
-                    new TimeSpan?(new TimeSpan(0, 0, 15)));
+                    TimeSpan.FromSeconds(15));
                 PluginContext.Log.ErrorFormat(e.ToString());
                 SolvanoProcessor.IsSuccess = false;
                 SolvanoProcessor.IsSolvanoConnected = false;
@@ -173,9 +173,9 @@ namespace Resto.Front.Api.EvvaTor.Api
             SendCommand("/transaction/StopDeposit", new JObject().ToString());
             return _responseBody;
         }
-        public static JObject StartWithdrawal(int sumtoProcess)
+        public static JObject StartWithdrawal(int amount)
         {
-            var content = new JObject { ["amount"] = sumtoProcess };
+            var content = new JObject { ["amount"] = amount };
             SendCommand("/transaction/StartWithdrawal", content.ToString());
             return _responseBody;
         }
@@ -207,21 +207,20 @@ namespace Resto.Front.Api.EvvaTor.Api
                 return;
             }
 
-            DateTime? tokenDate = APIGlobals.TokenDate;
             // TokenTimeOut.Minutes is the minutes component only, so 15 minutes gives 15, but a
             // span of 1 hour would give 0 and force a renewal on every call.
-            if ((tokenDate.HasValue ? new DateTime?(tokenDate.GetValueOrDefault().AddMinutes((double)APIGlobals.TokenTimeOut.Minutes)) : new DateTime?()).Value <= DateTime.Now)
+            if (APIGlobals.TokenDate.Value.AddMinutes(APIGlobals.TokenTimeOut.Minutes) <= DateTime.Now)
             {
                 RenewToken();
             }
         }
 
-        private static JObject GetResponse(HttpResponseMessage _response)
+        private static JObject GetResponse(HttpResponseMessage response)
         {
 
             // The body is read even for non-success status codes, so a JSON error body is still
             // parsed and returned.
-            var responseContent = _response.Content.ReadAsStringAsync().Result;
+            var responseContent = response.Content.ReadAsStringAsync().Result;
             JObject responseBody = null;
             try
             {
@@ -231,7 +230,7 @@ namespace Resto.Front.Api.EvvaTor.Api
                     PluginContext.Log.ErrorFormat("Failed sending the request");
                 }
 
-                PluginContext.Log.InfoFormat("Response status code: {0}{1}Response body:{1}{2}", _response.StatusCode, Environment.NewLine, responseBody.ToString());
+                PluginContext.Log.InfoFormat("Response status code: {0}{1}Response body:{1}{2}", response.StatusCode, Environment.NewLine, responseBody.ToString());
 
                 return responseBody;
 
@@ -239,7 +238,7 @@ namespace Resto.Front.Api.EvvaTor.Api
             catch (Newtonsoft.Json.JsonReaderException)
             {
                 PluginContext.Log.ErrorFormat("Invalid JSON string");
-                PluginContext.Log.InfoFormat("Response status code: {0}{1}Response content:{1}{2}", _response.StatusCode, Environment.NewLine, responseContent);
+                PluginContext.Log.InfoFormat("Response status code: {0}{1}Response content:{1}{2}", response.StatusCode, Environment.NewLine, responseContent);
             }
 
             return responseBody;

@@ -19,21 +19,21 @@ namespace Resto.Front.Api.EvvaTor.Api
             try
             {
                 Configuration configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                var connectionymaticSection = (System.Configuration.ClientSettingsSection)
+                var settingsSection = (ClientSettingsSection)
                     configuration.GetSectionGroup("applicationSettings").Sections["Resto.Front.Api.EvvaTor.Settings"];
 
                 PluginContext.Log.Info($"Loading configuration");
                 // The ?? default only applies when InnerText is null; a missing setting throws on
                 // Get(...).Value before that point, and an empty value is kept as empty.
-                APIGlobals.Ip = connectionymaticSection.Settings.Get("IpAddress").Value.ValueXml.InnerText ?? DefaultIpAddress;
+                APIGlobals.Ip = settingsSection.Settings.Get("IpAddress").Value.ValueXml.InnerText ?? DefaultIpAddress;
                 PluginContext.Log.Info($"Ip: {APIGlobals.Ip}");
-                APIGlobals.PortNumber = connectionymaticSection.Settings.Get("PortNumber").Value.ValueXml.InnerText ?? DefaultPortNumber;
+                APIGlobals.PortNumber = settingsSection.Settings.Get("PortNumber").Value.ValueXml.InnerText ?? DefaultPortNumber;
                 PluginContext.Log.Info($"PortNumber: {APIGlobals.PortNumber}");
-                APIGlobals.UserName = connectionymaticSection.Settings.Get("UserName").Value.ValueXml.InnerText ?? DefaultUserName;
+                APIGlobals.UserName = settingsSection.Settings.Get("UserName").Value.ValueXml.InnerText ?? DefaultUserName;
                 PluginContext.Log.Info($"UserName: {APIGlobals.UserName}");
-                APIGlobals.Password = connectionymaticSection.Settings.Get("Password").Value.ValueXml.InnerText ?? DefaultPassword;
+                APIGlobals.Password = settingsSection.Settings.Get("Password").Value.ValueXml.InnerText ?? DefaultPassword;
                 PluginContext.Log.Info($"Password: ***");
-                APIGlobals.APIUrl = "https://" + $"{APIGlobals.Ip}" + ":" + $"{APIGlobals.PortNumber}" + "/api";
+                APIGlobals.APIUrl = $"https://{APIGlobals.Ip}:{APIGlobals.PortNumber}/api";
                 PluginContext.Log.Info($"API URL: {APIGlobals.APIUrl}");
                 PluginContext.Log.Info($"App configuration loaded");
             }

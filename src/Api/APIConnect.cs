@@ -19,7 +19,7 @@ namespace Resto.Front.Api.EvvaTor.Api
             }
             catch (Exception ex)
             {
-                PluginContext.Log.ErrorFormat("Failed to connect: {0}", new object[] { ex.Message });
+                PluginContext.Log.ErrorFormat("Failed to connect: {0}", ex.Message);
                 SolvanoProcessor.IsSolvanoConnected = false;
             }
            
@@ -45,7 +45,7 @@ namespace Resto.Front.Api.EvvaTor.Api
             APIGlobals.BearerToken = loginResult["data"]["token"].ToString();
             // The login time is recorded so that CheckToken can renew the token after
             // TokenTimeOut.
-            APIGlobals.TokenDate = new DateTime?(DateTime.Now);
+            APIGlobals.TokenDate = DateTime.Now;
         }
     }
 }
