@@ -23,7 +23,7 @@ namespace Resto.Front.Api.EvvaTor
 {
     public class SolvanoProcessor : MarshalByRefObject, IChequeTaskProcessor
     {
-        static Exception ExceptionVariable = null;
+        private static Exception _pendingException;
         public static bool IsError;
         public static string ErrorText;
         public static bool IsSuccess { get; set; }
@@ -33,11 +33,10 @@ namespace Resto.Front.Api.EvvaTor
         private decimal _amountToPay = 0;
         private decimal _prepaidAmount = 0;
         private decimal _resultSum;
-        private Resto.Front.Api.Data.Organization.ICurrencySettings Currency = PluginContext.Operations.GetHostRestaurant().Currency;
+        private ICurrencySettings Currency = PluginContext.Operations.GetHostRestaurant().Currency;
 
         public static SessionVariables SV;
-        private static decimal paymentSumSum;
-        private const int Muliplier = 100;
+        private const int Multiplier = 100;
 
         public bool IsPrimary
         {
@@ -103,10 +102,10 @@ namespace Resto.Front.Api.EvvaTor
                 // On a refund a negative sum is handled as a payment, and a positive sum as a
                 // return. On a sale the sign is read the other way round. So a sale of -5 and a
                 // refund of 5 both go to ProcessReturnSum.
-                var resultSum = chequeTask.IsRefund ? sumToProcess < 0 : sumToProcess > 0;
+                var isPayment = chequeTask.IsRefund ? sumToProcess < 0 : sumToProcess > 0;
 
-                PluginContext.Log.InfoFormat("Operation type: {0}, sum is {1}", resultSum ? "Payment" : "Refund", sumToProcess);
-                if (resultSum)
+                PluginContext.Log.InfoFormat("Operation type: {0}, sum is {1}", isPayment ? "Payment" : "Refund", sumToProcess);
+                if (isPayment)
                 {
                     ProcessPayment(chequeTask, sumToProcess, viewManager);
                 }
@@ -192,9 +191,9 @@ namespace Resto.Front.Api.EvvaTor
             PluginContext.Log.Info("End PayIn operation");
         }
 
-        private bool UserWithdrawAgreement(IViewManager viewManager, decimal availableCache)
+        private bool UserWithdrawAgreement(IViewManager viewManager, decimal availableCash)
         {
-            return viewManager.ShowOkCancelPopup(Resource.ResourceManager.GetString("Attention", CultureInfo.CurrentCulture), string.Format(Resource.ResourceManager.GetString("CashDrawerExceedsAmountAvail", CultureInfo.CurrentCulture), $"{availableCache} {Currency.FormatInfo.CurrencySymbol}"));
+            return viewManager.ShowOkCancelPopup(Resource.ResourceManager.GetString("Attention", CultureInfo.CurrentCulture), string.Format(Resource.ResourceManager.GetString("CashDrawerExceedsAmountAvail", CultureInfo.CurrentCulture), $"{availableCash} {Currency.FormatInfo.CurrencySymbol}"));
         }
 
         /// <summary>
@@ -204,20 +203,20 @@ namespace Resto.Front.Api.EvvaTor
         /// 250-200=50, then 50-50=0. The result is (true, 12.50). If the remainder never reaches
         /// zero, the result is false with the partial amount that can be paid.
         /// </summary>
-        private (bool, decimal) CheckCacheSum(decimal sumToPayOut)
+        private (bool, decimal) CheckCashSum(decimal sumToPayOut)
         {
             if (!IsSolvanoConnected)
                 throw new PaymentActionFailedException(Resource.ResourceManager.GetString("CheckConnectionSettingsText", CultureInfo.CurrentCulture));
             // Levels are read fresh on each call, so the Level-- below changes only this local
             // list and not the machine.
             var levels = APICalls.AllLevels()["data"].ToObject<List<CurrencyLevel>>();
-            var sum = sumToPayOut * Muliplier;
+            var sum = sumToPayOut * Multiplier;
             var filteredLevels =
                 levels
                     .Where(l => l.Level > 0 && l.Routing.Equals("recycle"))
                     .OrderByDescending(l => l.Value)
                     .ToList();
-            decimal availableCache = 0;
+            decimal availableCash = 0;
             foreach (var level in filteredLevels)
             {
                 // Greedy choice can leave a remainder even when another mix of coins would reach
@@ -225,14 +224,14 @@ namespace Resto.Front.Api.EvvaTor
                 while (sum >= level.Value && level.Level > 0 && sum > 0)
                 {
                     sum -= level.Value;
-                    availableCache += level.Value;
+                    availableCash += level.Value;
                     level.Level--;
                 }
                 if (sum == 0) break;
             }
             // Converts the collected hundredths back to currency units.
-            availableCache /= Muliplier;
-            return (sum == 0, availableCache);
+            availableCash /= Multiplier;
+            return (sum == 0, availableCash);
         }
 
         /// <summary>
@@ -240,15 +239,15 @@ namespace Resto.Front.Api.EvvaTor
         /// cancel receipt is printed and the payout fails. Zero available cash always fails without
         /// asking.
         /// </summary>
-        private void CheckRecycleContent(decimal availableCache, IViewManager viewManager, ref decimal availableSum, ref decimal sumToPayOut)
+        private void CheckRecycleContent(decimal availableCash, IViewManager viewManager, ref decimal availableSum, ref decimal sumToPayOut)
         {
 
-            if (availableCache > 0 && UserWithdrawAgreement(viewManager, availableCache))
+            if (availableCash > 0 && UserWithdrawAgreement(viewManager, availableCash))
             {
                 // Both refs are replaced, so the host records the reduced amount and ProcessPayOut
                 // withdraws it.
-                availableSum = availableCache;
-                sumToPayOut = availableCache;
+                availableSum = availableCash;
+                sumToPayOut = availableCash;
                 return;
             }
 
@@ -259,10 +258,10 @@ namespace Resto.Front.Api.EvvaTor
                 Subtotale = sumToPayOut,
                 Acconto = _prepaidAmount,
                 TotalAmount = _prepaidAmount - sumToPayOut,
-                NotDispensed = sumToPayOut - availableCache
+                NotDispensed = sumToPayOut - availableCash
             };
 
-            PrintHelper.PrintSolvanoCancell(SV);
+            PrintHelper.PrintSolvanoCancel(SV);
             throw new PaymentActionFailedException(Resource.ResourceManager.GetString("CashDrawerExceedsAmount", CultureInfo.CurrentCulture));
         }
 
@@ -278,9 +277,9 @@ namespace Resto.Front.Api.EvvaTor
             // connection check.
             if (IsSolvanoConnected)
             {
-                var (isEnough, availableCache) = CheckCacheSum(sumToPayOut);
+                var (isEnough, availableCash) = CheckCashSum(sumToPayOut);
                 if (!isEnough)
-                    CheckRecycleContent(availableCache, viewManager, ref availableSum, ref sumToPayOut);
+                    CheckRecycleContent(availableCash, viewManager, ref availableSum, ref sumToPayOut);
             }
 
             PluginContext.Log.Info("Start PayOut operation");
@@ -327,14 +326,13 @@ namespace Resto.Front.Api.EvvaTor
         /// </summary>
         internal static bool CheckConnection(IViewManager viewManager)
         {
-            JObject res = new JObject();
-            res = APICalls.GetDeviceInfo();
+            var res = APICalls.GetDeviceInfo();
             if (!IsSolvanoConnected || ((int)res["code"]) != 0)
             {
-                ExceptionVariable = new PaymentActionCancelledException();
+                _pendingException = new PaymentActionCancelledException();
                 viewManager.ShowOkPopup(Resource.ResourceManager.GetString("ErrorText", CultureInfo.CurrentCulture), Resource.ResourceManager.GetString("IsOfflineText", CultureInfo.CurrentCulture) + Environment.NewLine + Resource.ResourceManager.GetString("CheckConnectionSettingsText", CultureInfo.CurrentCulture));
                 PluginContext.Log.Error("ErrorText connection: " + Resource.ResourceManager.GetString("IsOfflineText", CultureInfo.CurrentCulture));
-                throw ExceptionVariable;
+                throw _pendingException;
             }
             return IsSolvanoConnected;
         }
@@ -347,13 +345,12 @@ namespace Resto.Front.Api.EvvaTor
         /// </summary>
         private void ProcessPayment(ChequeTask chequeTask, decimal sum, IViewManager viewManager)
         {
-            ExceptionVariable = null;
+            _pendingException = null;
             IsSuccess = false;
             IsCancelled = false;
             IsError = false;
             ErrorText = string.Empty;
-            paymentSumSum = sum;
-            _amountToPay = paymentSumSum;
+            _amountToPay = sum;
             _resultSum = sum;
             // _resultSum and _amountToPay both equal sum here, so the prepaid amount is always
             // zero and the total equals the subtotal.
@@ -367,9 +364,9 @@ namespace Resto.Front.Api.EvvaTor
 
             if (!IsSolvanoConnected)
             {
-                ExceptionVariable = new PaymentActionCancelledException();
+                _pendingException = new PaymentActionCancelledException();
                 viewManager.ShowOkPopup(Resource.ResourceManager.GetString("ErrorText", CultureInfo.CurrentCulture), Resource.ResourceManager.GetString("IsOfflineText", CultureInfo.CurrentCulture) + Environment.NewLine + Resource.ResourceManager.GetString("CheckConnectionSettingsText", CultureInfo.CurrentCulture));
-                throw ExceptionVariable;
+                throw _pendingException;
             }
             StaHelper.Start();
             do
@@ -386,22 +383,22 @@ namespace Resto.Front.Api.EvvaTor
 
                 if (IsError)
                 {
-                    ExceptionVariable = new PaymentActionFailedException(Resource.ResourceManager.GetString("DeviceErrorText", CultureInfo.CurrentCulture) + ": " + ErrorText);
+                    _pendingException = new PaymentActionFailedException(Resource.ResourceManager.GetString("DeviceErrorText", CultureInfo.CurrentCulture) + ": " + ErrorText);
                 }
                 // A cancel stores the exception after showing its popup. The throw happens at the
                 // top of the next iteration, after a one-second wait.
-                if (ExceptionVariable != null)
-                    throw ExceptionVariable;
+                if (_pendingException != null)
+                    throw _pendingException;
                 if (IsCancelled)
                 {
-                    ExceptionVariable = new PaymentActionCancelledException();
+                    _pendingException = new PaymentActionCancelledException();
                     // A non-zero not-dispensed amount on cancel means cash was kept that the
                     // machine could not return. That amount is shown and printed.
                     if (SV.NotDispensed != 0)
                     {
                         viewManager.ShowOkPopup(Resource.ResourceManager.GetString("PaymentCanceledText", CultureInfo.CurrentCulture), $"{Resource.ResourceManager.GetString("PaymentOfText", CultureInfo.CurrentCulture)} {SV.Subtotale:F2} {Resource.ResourceManager.GetString("HasBeenCancelledText", CultureInfo.CurrentCulture)}" + Environment.NewLine + $"{Resource.ResourceManager.GetString("AmountBeforeCancelText", CultureInfo.CurrentCulture)} {SV.Inserted:F2}" + Environment.NewLine + $"{Resource.ResourceManager.GetString("AmountDispencedText", CultureInfo.CurrentCulture)} {SV.Dispensed:F2}" + Environment.NewLine + $"{Resource.ResourceManager.GetString("NotDispencedAmountText", CultureInfo.CurrentCulture)} {SV.NotDispensed:F2}");
 
-                        PrintHelper.PrintSolvanoCancell(SV);
+                        PrintHelper.PrintSolvanoCancel(SV);
                     }
                     else
                     {
@@ -445,7 +442,7 @@ namespace Resto.Front.Api.EvvaTor
         private void ProcessPayIn(IViewManager viewManager, decimal sumToPayIn)
         {
             PluginContext.Log.Info("Start ProcessPayIn");
-            ExceptionVariable = null;
+            _pendingException = null;
             IsSuccess = false;
             IsCancelled = false;
             IsError = false;
@@ -460,9 +457,9 @@ namespace Resto.Front.Api.EvvaTor
             if (!IsSolvanoConnected)
             {
                 PluginContext.Log.InfoFormat("Solvano device is connected Error : ErrorText: {0}", Resource.ResourceManager.GetString("ErrorText", CultureInfo.CurrentCulture));
-                ExceptionVariable = new PaymentActionCancelledException();
+                _pendingException = new PaymentActionCancelledException();
                 viewManager.ShowOkPopup(Resource.ResourceManager.GetString("ErrorText", CultureInfo.CurrentCulture), Resource.ResourceManager.GetString("IsOfflineText", CultureInfo.CurrentCulture) + Environment.NewLine + Resource.ResourceManager.GetString("CheckConnectionSettingsText", CultureInfo.CurrentCulture));
-                throw ExceptionVariable;
+                throw _pendingException;
             }
             StaHelper.StartDeposit();
             do
@@ -481,25 +478,25 @@ namespace Resto.Front.Api.EvvaTor
 
                 if (IsError)
                 {
-                    ExceptionVariable = new PaymentActionFailedException(Resource.ResourceManager.GetString("DeviceErrorText", CultureInfo.CurrentCulture) + ": " + ErrorText);
+                    _pendingException = new PaymentActionFailedException(Resource.ResourceManager.GetString("DeviceErrorText", CultureInfo.CurrentCulture) + ": " + ErrorText);
                     PluginContext.Log.InfoFormat("DeviceErrorText: {0}, ErrorText{1}: ", Resource.ResourceManager.GetString("DeviceErrorText", CultureInfo.CurrentCulture), ErrorText);
                 }
-                if (ExceptionVariable != null)
+                if (_pendingException != null)
                 {
-                    PluginContext.Log.InfoFormat("If there was an exception during PayIn,ExceptionVariable is not null: {0},", ExceptionVariable);
-                    throw ExceptionVariable;
+                    PluginContext.Log.InfoFormat("If there was an exception during PayIn,_pendingException is not null: {0},", _pendingException);
+                    throw _pendingException;
                 }
                 // As in ProcessPayment, a cancel stores the exception after showing its popup, and
                 // the next iteration throws it.
                 if (IsCancelled)
                 {
-                    ExceptionVariable = new PaymentActionCancelledException();
+                    _pendingException = new PaymentActionCancelledException();
                     if (SV.NotDispensed != 0)
                     {
                         PluginContext.Log.InfoFormat("If there was non-dispensed money, SessionVariables NotDispensed: {0},", SV.NotDispensed);
                         viewManager.ShowOkPopup(Resource.ResourceManager.GetString("PaymentCanceledText", CultureInfo.CurrentCulture), $"{Resource.ResourceManager.GetString("PaymentOfText", CultureInfo.CurrentCulture)} {SV.Subtotale:F2} {Resource.ResourceManager.GetString("HasBeenCancelledText", CultureInfo.CurrentCulture)}" + Environment.NewLine + $"{Resource.ResourceManager.GetString("AmountBeforeCancelText", CultureInfo.CurrentCulture)} {SV.Inserted:F2}" + Environment.NewLine + $"{Resource.ResourceManager.GetString("AmountDispencedText", CultureInfo.CurrentCulture)} {SV.Dispensed:F2}" + Environment.NewLine + $"{Resource.ResourceManager.GetString("NotDispencedAmountText", CultureInfo.CurrentCulture)} {SV.NotDispensed:F2}");
 
-                        PrintHelper.PrintSolvanoCancell(SV);
+                        PrintHelper.PrintSolvanoCancel(SV);
                     }
                     else
                     {
@@ -535,7 +532,7 @@ namespace Resto.Front.Api.EvvaTor
             if ((int)res["code"] != 0)
             {
                 // On a failed start, a cancel receipt shows only the requested amount.
-                PrintHelper.PrintSolvanoCancell(new SessionVariables { Subtotale = sumToPayOut });
+                PrintHelper.PrintSolvanoCancel(new SessionVariables { Subtotale = sumToPayOut });
                 throw new PaymentActionFailedException((string)res["message"]);
             }
 
@@ -543,9 +540,9 @@ namespace Resto.Front.Api.EvvaTor
             var trInfo = APICalls.LastTransaction();
             SV = new SessionVariables
             {
-                Subtotale = (trInfo["data"]["requested"]).ToObject<decimal>() / Muliplier,
-                Dispensed = (trInfo["data"]["dispensed"]).ToObject<decimal>() / Muliplier,
-                NotDispensed = (trInfo["data"]["notDispensed"]).ToObject<decimal>() / Muliplier
+                Subtotale = (trInfo["data"]["requested"]).ToObject<decimal>() / Multiplier,
+                Dispensed = (trInfo["data"]["dispensed"]).ToObject<decimal>() / Multiplier,
+                NotDispensed = (trInfo["data"]["notDispensed"]).ToObject<decimal>() / Multiplier
             };
             PluginContext.Log.InfoFormat("PayOut executed, Requested: {0}, Dispensed: {1}, Not dispenced: {2}", SV.Subtotale, SV.Dispensed, SV.NotDispensed);
             viewManager.ShowOkPopup(Resource.ResourceManager.GetString("WithdrawExecutedText", CultureInfo.CurrentCulture), $"{Resource.ResourceManager.GetString("PaymentOfText", CultureInfo.CurrentCulture)} {SV.Subtotale:F2} {Resource.ResourceManager.GetString("ExecutedText", CultureInfo.CurrentCulture)}" + Environment.NewLine + $"{Resource.ResourceManager.GetString("AmountDispencedText", CultureInfo.CurrentCulture)} {SV.Dispensed:F2}" + Environment.NewLine + $"{Resource.ResourceManager.GetString("NotDispencedAmountText", CultureInfo.CurrentCulture)} {SV.NotDispensed:F2}");
@@ -562,7 +559,7 @@ namespace Resto.Front.Api.EvvaTor
         private int TransformSum(decimal sum)
         {
 
-            return (int)(sum * Muliplier);
+            return (int)(sum * Multiplier);
 
         }
         #endregion

@@ -43,7 +43,7 @@ namespace Resto.Front.Api.EvvaTor.Helpers
         /// Cancel slip: the same layout but without the paid line, since a cancelled session shows
         /// only total, change, dispensed and undispensed amounts.
         /// </summary>
-        public static void PrintSolvanoCancell(SessionVariables sessionVariables)
+        public static void PrintSolvanoCancel(SessionVariables sessionVariables)
         {
             var newLine = new XElement("np");
             var doc = new XElement("doc");
