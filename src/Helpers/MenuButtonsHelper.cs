@@ -56,8 +56,8 @@ namespace Resto.Front.Api.EvvaTor.Helpers
                             ActivateDeactivate(user, true);
                         }));
                     DeactivateAllButtons();
-                };
-            };
+                }
+            }
             SolvanoPlugin.IsActive = activate;
             PluginContext.Log.Info(SolvanoPlugin.IsActive ? "Solvano has been activated" : "Solvano has been deactivated");
         }

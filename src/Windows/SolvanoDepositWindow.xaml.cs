@@ -119,18 +119,18 @@ namespace Resto.Front.Api.EvvaTor.Windows
             // The server sends amounts in cents, e.g. 1250 means 12.50.
             var divideBy = 100; // the  Solvano-Server return value with no coma, a aalso used for payout amount
 
-            var x = APICalls.ActiveTransaction();
+            var transaction = APICalls.ActiveTransaction();
 
-            if (x != null)
+            if (transaction != null)
             {
                 var logMessages = new StringBuilder();
 
                 // A missing field gives null through ?., and null / 100 stays null. That value is
                 // then left out of the log below.
-                _requested = x["data"]["requested"]?.ToObject<decimal>() / divideBy;
-                _inserted = x["data"]["inserted"]?.ToObject<decimal>() / divideBy;
-                _dispensed = x["data"]["dispensed"]?.ToObject<decimal>() / divideBy;
-                _notDispensed = x["data"]["notDispensed"]?.ToObject<decimal>() / divideBy;
+                _requested = transaction["data"]["requested"]?.ToObject<decimal>() / divideBy;
+                _inserted = transaction["data"]["inserted"]?.ToObject<decimal>() / divideBy;
+                _dispensed = transaction["data"]["dispensed"]?.ToObject<decimal>() / divideBy;
+                _notDispensed = transaction["data"]["notDispensed"]?.ToObject<decimal>() / divideBy;
 
                 if (_requested != null) logMessages.AppendLine($"requested: {_requested.Value:F2}");
                 if (_inserted != null) logMessages.AppendLine($"inserted: {_inserted.Value:F2}");

@@ -238,9 +238,9 @@ namespace Resto.Front.Api.EvvaTor.Windows
 
                 // This is clamped at zero, so overpaying shows 0 rather than a negative amount
                 // due.
-                var tempSubTotale = (SolvanoProcessor.SV.TotalAmount - SolvanoProcessor.SV.Inserted);
+                var remainingAmount = SolvanoProcessor.SV.TotalAmount - SolvanoProcessor.SV.Inserted;
                 TbSubtotale.Text = string.Format(Culture, "{0:" + Specifier + "}",
-                    (tempSubTotale < 0 ? 0 : tempSubTotale));
+                    (remainingAmount < 0 ? 0 : remainingAmount));
 
                 SetAnnulButtonState();
             });
